@@ -112,8 +112,8 @@ internal static class Program
         // ResponseHeadersRead streams the body instead of buffering the whole archive in memory.
         using var response = await Http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead);
         response.EnsureSuccessStatusCode();
-        await using (var input = await response.Content.ReadAsStreamAsync())
-        await using (var output = File.Create(destination))
+        using (var input = await response.Content.ReadAsStreamAsync())
+        using (var output = File.Create(destination))
         {
             var buffer = new byte[128 * 1024];
             long total = 0; int read;
@@ -126,7 +126,7 @@ internal static class Program
                 progress.Set(total, build.Size);
             }
         }
-        await using var file = File.OpenRead(destination);
+        using var file = File.OpenRead(destination);
         // ToHexString yields uppercase, hence the case-insensitive comparison with the manifest
         // value.
         var hash = Convert.ToHexString(await SHA256.HashDataAsync(file));
