@@ -7,8 +7,8 @@ using System.Text.Json.Serialization;
 
 internal static class Program
 {
-    private const string ManifestUrl = "https://downloads.launcher.example/windows/latest.json";
-    private const string Origin = "https://downloads.launcher.example/";
+    private static readonly string Origin = Environment.GetEnvironmentVariable("LAUNCHER_ORIGIN") ?? "https://downloads.launcher.example/";
+    private static readonly string ManifestUrl = Origin + "windows/latest.json";
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromMinutes(20) };
 
     [STAThread]
@@ -93,7 +93,7 @@ internal static class Program
         // Copies this executable into the data folder so the shortcut always targets a fixed path;
         // skipped when already running from there, since a file cannot be copied onto itself.
         if (!string.Equals(Path.GetFullPath(currentExe), Path.GetFullPath(launcher), StringComparison.OrdinalIgnoreCase)) File.Copy(currentExe, launcher, true);
-        CreateShortcut(launcher);
+        if (OperatingSystem.IsWindows()) CreateShortcut(launcher);
         Process.Start(new ProcessStartInfo(Path.Combine(game, "Gone Bonking.exe")) { WorkingDirectory = game, UseShellExecute = true });
     }
 
@@ -163,12 +163,10 @@ internal sealed class ProgressDialog : Form
 {
     private readonly Label label = new() { AutoSize = true, Left = 18, Top = 18, Width = 360 };
     private readonly ProgressBar bar = new() { Left = 18, Top = 52, Width = 360, Height = 22, Style = ProgressBarStyle.Marquee };
-    public ProgressDialog(string version)
+    public ProgressDialog(string status)
     {
         Text = "Gone Bonking updater"; Width = 416; Height = 132; FormBorderStyle = FormBorderStyle.FixedDialog; MaximizeBox = false; MinimizeBox = false; StartPosition = FormStartPosition.CenterScreen;
-        // The constructor argument is shown after "Downloading Gone Bonking"; Main passes a status
-        // message here, not a version.
-        label.Text = "Downloading Gone Bonking " + version + "…";
+        label.Text = status;
         Controls.Add(label); Controls.Add(bar);
     }
     public void Set(long current, long total)
