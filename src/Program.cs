@@ -89,7 +89,7 @@ internal static class Program
             progress.SetTitle("Starting Gone Bonking…");
         }
         var launcher = Path.Combine(root, "GoneBonkingLauncher.exe");
-        var currentExe = Environment.ProcessPath!;
+        var currentExe = Application.ExecutablePath;
         // Copies this executable into the data folder so the shortcut always targets a fixed path;
         // skipped when already running from there, since a file cannot be copied onto itself.
         if (!string.Equals(Path.GetFullPath(currentExe), Path.GetFullPath(launcher), StringComparison.OrdinalIgnoreCase)) File.Copy(currentExe, launcher, true);
