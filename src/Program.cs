@@ -136,9 +136,9 @@ internal static class Program
 
     private static void CreateShortcut(string launcher)
     {
-        var appData = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.StartMenu), "Programs");
-        Directory.CreateDirectory(appData);
-        var shortcut = Path.Combine(appData, "Gone Bonking.lnk");
+        var programs = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.StartMenu), "Programs");
+        Directory.CreateDirectory(programs);
+        var shortcut = Path.Combine(programs, "Gone Bonking.lnk");
         var type = Type.GetTypeFromProgID("WScript.Shell");
         // Without the WScript.Shell COM class, the shortcut is skipped and the game still starts.
         if (type is null) return;
