@@ -107,8 +107,7 @@ internal static class Program
 
     private static async Task Download(Build build, string destination, ProgressDialog progress)
     {
-        var origin = new Uri(Origin);
-        var url = new Uri(origin, build.File);
+        var url = new Uri(new Uri(Origin), build.File);
         // ResponseHeadersRead streams the body instead of buffering the whole archive in memory.
         using var response = await Http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead);
         response.EnsureSuccessStatusCode();
